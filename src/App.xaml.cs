@@ -7,7 +7,7 @@ namespace Pelmeno.SiteForge;
 /// Creates the writable layout, the log, crash recovery and the checked manifest, then hands them
 /// to the window. A start that fails is logged where a log exists, shown, and ends the program.
 /// </summary>
-public partial class App : Application
+public sealed partial class App : Application
 {
     private RecoveryService? _recovery;
 

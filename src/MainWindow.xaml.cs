@@ -5,7 +5,7 @@ using Pelmeno.SiteForge.Services;
 
 namespace Pelmeno.SiteForge;
 
-public partial class MainWindow : Window
+public sealed partial class MainWindow : Window
 {
     private const string AppHostName = "app.siteforge.example";
 
