@@ -41,11 +41,11 @@ public static class AppManifestService
             || string.IsNullOrWhiteSpace(manifest.EntryFile))
         {
             throw new InvalidDataException(
-                $"app-manifest.json is missing required version or entry-file values.");
+                "app-manifest.json is missing required version or entry-file values.");
         }
 
         var required = Version.Parse(manifest.ShellApiRequired);
-        var provided = Version.Parse("1.0");
+        var provided = Version.Parse(BridgeService.ApiVersion);
         // Major must match and the required version may not exceed 1.0: "1.0" passes, while "1.1",
         // "2.0" and "0.9" fail. A malformed value throws from Version.Parse instead.
         if (required.Major != provided.Major || required > provided)
